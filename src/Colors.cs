@@ -1,4 +1,4 @@
-using PrusaLinkApi;
+using static PrusaDiscordNotify.PrusaLinkApi;
 
 namespace PrusaDiscordNotify
 {

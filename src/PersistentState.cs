@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PrusaLinkApi;
+using static PrusaDiscordNotify.PrusaLinkApi;
 
 namespace PrusaDiscordNotify
 {

@@ -87,6 +87,7 @@ namespace PrusaDiscordNotify
                     await Task.Delay(PollInterval, cts.Token);
                 }
             }
+            catch (OperationCanceledException) { }
             finally
             {
                 Console.WriteLine("Shutdown complete.");
