@@ -13,14 +13,18 @@ public class JobTests : IClassFixture<Camera>
     public void FirstStart_WritesDefaultConfigAndStops()
     {
         var work = Directory.CreateTempSubdirectory("prusa-notify-").FullName;
+        var app = new App(work);
         try
         {
-            var app = new App(work);
             Assert.NotEqual(0, app.WaitExit());
             Assert.Contains("config.json not found", app.Output);
             Assert.Contains("\"printer_name\": \"Prusa Printer\"", File.ReadAllText(Path.Combine(work, "config.json")));
         }
-        finally { Directory.Delete(work, true); }
+        finally
+        {
+            Rig.End(app.Process);
+            Directory.Delete(work, true);
+        }
     }
 
     [Fact]

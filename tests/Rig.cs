@@ -37,13 +37,17 @@ public sealed class Rig : IDisposable
     public Rig(int cameraPort)
     {
         _cameraPort = cameraPort;
-        Directory.CreateDirectory(Posts);
-        Directory.CreateDirectory(Printer);
-        foreach (var file in Directory.GetFiles(Path.Combine(StubsDir, "printer")))
-            File.Copy(file, Path.Combine(Printer, Path.GetFileName(file)));
-        StartPrinter(PrinterPort);
-        _processes.Add(Launch("python3", Dir, [Path.Combine(StubsDir, "discord_webhook.py"), WebhookPort.ToString(), Posts]));
-        WaitListening(WebhookPort);
+        try
+        {
+            Directory.CreateDirectory(Posts);
+            Directory.CreateDirectory(Printer);
+            foreach (var file in Directory.GetFiles(Path.Combine(StubsDir, "printer")))
+                File.Copy(file, Path.Combine(Printer, Path.GetFileName(file)));
+            StartPrinter(PrinterPort);
+            _processes.Add(Launch("python3", Dir, [Path.Combine(StubsDir, "discord_webhook.py"), WebhookPort.ToString(), Posts]));
+            WaitListening(WebhookPort);
+        }
+        catch { Dispose(); throw; } // no stand-in outlives a rig that failed to start
     }
 
     public string Posts => Path.Combine(Dir, "posts");
