@@ -110,18 +110,18 @@ namespace PrusaDiscordNotify
 
             string json = await GetData("status", ct);
 
-            var printer = JsonSerializer.Deserialize<PrusaLinkApi.StatusResponse>(
+            var status = JsonSerializer.Deserialize<PrusaLinkApi.StatusResponse>(
                 json, options);
 
-            if (printer?.printer != null)
+            if (status?.printer != null)
             {
-                Printer = printer.printer;
+                Printer = status.printer;
 
                 if (Printer.state is PrusaLinkApi.PrinterState.BUSY or PrusaLinkApi.PrinterState.ATTENTION)
                 {
                     return;
                 }
-                if (printer.job != null)
+                if (status.job != null)
                 {
                     string jobJson = await GetData("job", ct);
                     Job = JsonSerializer.Deserialize<PrusaLinkApi.StatusJob>(jobJson, options);
@@ -183,10 +183,10 @@ namespace PrusaDiscordNotify
                             else
                             {
                                 // Normal long print: use both, but require min gap
-                                bool ignoreTime = (now - PersistentState.LastProgressPostTime) >= minInterval;
+                                bool minIntervalPassed = (now - PersistentState.LastProgressPostTime) >= minInterval;
                                 bool allowBypass = (now - PersistentState.LastProgressPostTime) >= timeTrigger;
 
-                                if (ignoreTime && (progressJump || allowBypass))
+                                if (minIntervalPassed && (progressJump || allowBypass))
                                 {
                                     Console.WriteLine($"Buffered trigger → {(progressJump ? "progress" : "time")}");
                                     shouldSnapshot = true;
