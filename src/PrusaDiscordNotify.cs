@@ -131,9 +131,7 @@ namespace PrusaDiscordNotify
                     Job = null;
                 }
 
-                bool shouldSnapshot = false;
-
-                shouldSnapshot = PersistentState.ValidateAndApplyState( Printer, Job);
+                bool shouldSnapshot = PersistentState.ValidateAndApplyState(Printer, Job);
 
                 TimeSpan minInterval = TimeSpan.FromMinutes(_config.MinPostInterval);
                 TimeSpan timeTrigger = TimeSpan.FromMinutes(_config.TimeTrigger);
